@@ -42,13 +42,15 @@ namespace ComAppServerBridge
         }
 
         /// <summary>
-        /// Stores the values for later reconnects and then opens a fresh channel. Every later call
-        /// goes through the channel created here.
+        /// Stores the values for later reconnects, aborts the previous channel and then opens a
+        /// fresh one. Every later call goes through the channel created here.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
 
             KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF> factory = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF>(valueA, valueB);
             com = factory.Channel;
@@ -58,6 +60,7 @@ namespace ComAppServerBridge
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
 
+            DateTime sent = DateTime.UtcNow;
             // FaultException derives from CommunicationException, so its catch must stay first. If
             // it moved later, server faults would trigger a reconnect instead of being reported.
             try
@@ -80,8 +83,13 @@ namespace ComAppServerBridge
                 object results = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return (results == null ? DBNull.Value : results);
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
+                // A call that ran out its whole timeout may have been applied by the server, so it
+                // is not sent again. Mono reports a closed connection as a timeout that comes
+                // sooner, and that call is sent again after reconnecting.
+                if (DateTime.UtcNow - sent >= ((IClientChannel)com).OperationTimeout)
+                    throw new COMException(e.GetType().FullName + Message);
                 InicializaServer();
                 object results = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return (results == null ? DBNull.Value : results);
@@ -494,6 +502,7 @@ namespace ComAppServerBridge
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
 
+            DateTime sent = DateTime.UtcNow;
             try
             {
                 object[] pArrParams;
@@ -521,8 +530,12 @@ namespace ComAppServerBridge
                 pDataOUT = pDataOut;
                 return pResult;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
+                // As in AS_ApplyUpdates, only a call that failed before its timeout ran out is sent
+                // again.
+                if (DateTime.UtcNow - sent >= ((IClientChannel)com).OperationTimeout)
+                    throw new COMException(e.GetType().FullName + "  " + Message);
                 InicializaServer();
                 object[] pArrParams;
                 pArrParams = (object[])pDataIN;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using AppServer;
@@ -65,6 +66,26 @@ public class KNmHeempTests : IDisposable
         return (object[])rows;
     }
 
+    /// <summary>
+    /// Makes each insert into table take about a second on the server, and the bridge's calls time out
+    /// after a tenth of a second.
+    /// </summary>
+    private void SlowInserts(string table)
+    {
+        Sql("CREATE TABLE IF NOT EXISTS slow_n AS WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n LIMIT 5000) SELECT i FROM n");
+        Sql("CREATE TRIGGER " + table + "_slow AFTER INSERT ON " + table + " BEGIN SELECT SUM(a.i * b.i) FROM slow_n a, slow_n b; END");
+        object channel = typeof(KNmHeemp).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bridge);
+        ((IClientChannel)channel).OperationTimeout = TimeSpan.FromSeconds(0.1);
+    }
+
+    /// <summary>The rows that sql reads once the client has set the server and logged in again.</summary>
+    private object[] SqlAfterLogin(string sql)
+    {
+        Client.Set_Appserver("127.0.0.1", port.ToString());
+        Login("ana");
+        return Sql(sql);
+    }
+
     private static DataTable Table(object packet)
     {
         DataTable table = new DataTable();
@@ -116,6 +137,11 @@ public class KNmHeempTests : IDisposable
         string error;
         Assert.Equal(1, Client.EjecutarSQL(new object[] { "SELECT nada FROM sql_emp" }, out rows, out error));
         Assert.Contains("no such column: nada", error);
+
+        SlowInserts("sql_emp");
+        COMException e = Assert.Throws<COMException>(() => Client.EjecutarSQL(new object[] { "INSERT INTO sql_emp VALUES (2, 'dos')" }, out rows, out error));
+        Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+        Assert.Equal(new object[] { new object[] { 1L } }, SqlAfterLogin("SELECT COUNT(*) FROM sql_emp WHERE id = 2"));
     }
 
     [Fact]
@@ -165,6 +191,13 @@ public class KNmHeempTests : IDisposable
         object parameters = 1;
         Provider.AS_Execute("write_emp", "UPDATE write_emp SET name = 'z' WHERE id = ?", ref parameters, ref ownerData);
         Assert.Equal(new object[] { new object[] { "z" } }, Sql("SELECT name FROM write_emp WHERE id = 1"));
+
+        SlowInserts("write_emp");
+        table.RejectChanges();
+        table.Rows.Add(3, "e");
+        COMException e = Assert.Throws<COMException>(() => ApplyUpdates(table, out errorCount));
+        Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+        Assert.Equal(new object[] { new object[] { "e" } }, SqlAfterLogin("SELECT name FROM write_emp WHERE id = 3"));
     }
 
     [Fact]
