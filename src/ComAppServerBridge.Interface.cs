@@ -10,7 +10,7 @@ namespace ComAppServerBridge
         [ComVisible(true)]
         public interface IComAppServerClient
         {
-            void Set_Appserver(string valueA, string valueB);
+            void Set_Appserver(string host, string port);
 
             int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 

@@ -23,8 +23,8 @@ namespace ComAppServerBridge
         private object g_data_in = null;
         private object g_data_out = null;
         private string g_Txterror = null;
-        private string g_valueA = null;
-        private string g_valueB = null;
+        private string g_host = null;
+        private string g_port = null;
 
         public KNmHeemp() { }
 
@@ -36,7 +36,7 @@ namespace ComAppServerBridge
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
@@ -45,14 +45,14 @@ namespace ComAppServerBridge
         /// Stores the values for later reconnects, aborts the previous channel and then opens a
         /// fresh one. Every later call goes through the channel created here.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
 
-            KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF> factory = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF>(valueA, valueB);
+            KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF> factory = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF>(host, port);
             com = factory.Channel;
 
         }
