@@ -14,7 +14,7 @@ namespace ComAppServerBridge
         /// Text appended to the exception type name when a call fails on the channel and is not
         /// retried. It is shown to the COM client in place of the channel's own message.
         /// </summary>
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string SessionExpiredMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         private ServiceReference.IAppServiceWCF com;
         /// <summary>
         /// g_data_in and the server values below are kept so that InicializaServer can rebuild the
@@ -89,7 +89,7 @@ namespace ComAppServerBridge
                 // is not sent again. Mono reports a closed connection as a timeout that comes
                 // sooner, and that call is sent again after reconnecting.
                 if (DateTime.UtcNow - sent >= ((IClientChannel)com).OperationTimeout)
-                    throw new COMException(e.GetType().FullName + Message);
+                    throw new COMException(e.GetType().FullName + SessionExpiredMessage);
                 InicializaServer();
                 object results = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return (results == null ? DBNull.Value : results);
@@ -181,7 +181,7 @@ namespace ComAppServerBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -206,7 +206,7 @@ namespace ComAppServerBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -231,7 +231,7 @@ namespace ComAppServerBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -256,7 +256,7 @@ namespace ComAppServerBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -284,7 +284,7 @@ namespace ComAppServerBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -357,11 +357,11 @@ namespace ComAppServerBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + SessionExpiredMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -383,11 +383,11 @@ namespace ComAppServerBridge
             {
                 // From here on, messages separate the type name and the text with two spaces,
                 // while the methods above join them directly.
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -407,11 +407,11 @@ namespace ComAppServerBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -434,11 +434,11 @@ namespace ComAppServerBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -462,11 +462,11 @@ namespace ComAppServerBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -487,11 +487,11 @@ namespace ComAppServerBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + "  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
             }
             catch (Exception e)
             {
@@ -535,7 +535,7 @@ namespace ComAppServerBridge
                 // As in AS_ApplyUpdates, only a call that failed before its timeout ran out is sent
                 // again.
                 if (DateTime.UtcNow - sent >= ((IClientChannel)com).OperationTimeout)
-                    throw new COMException(e.GetType().FullName + "  " + Message);
+                    throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
                 InicializaServer();
                 object[] pArrParams;
                 pArrParams = (object[])pDataIN;
