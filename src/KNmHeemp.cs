@@ -8,7 +8,7 @@ namespace ComAppServerBridge
     [ProgId("KNmHeempBD.KNmHeemp")]
     [Guid("C47885A1-3606-4573-8C7B-EDFA7C1595C5")]
     [ComVisible(true)]
-    public class KNmHeemp : ComAppServerBridge.IComAppServerClient, Midas.IAppServer, IDisposable
+    public class KNmHeemp : IComAppServerClient, Midas.IAppServer, IDisposable
     {
         /// <summary>
         /// Text appended to the exception type name when a call fails on the channel and is not
@@ -65,7 +65,7 @@ namespace ComAppServerBridge
             // it moved later, server faults would trigger a reconnect instead of being reported.
             try
             {
-                object results = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object results = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result becomes DBNull so the COM client receives a Null variant instead
                 // of an empty reference.
                 return (results == null ? DBNull.Value : results);
@@ -80,7 +80,7 @@ namespace ComAppServerBridge
                 // seen by the sibling catches, so a second failure reaches the COM caller
                 // unwrapped.
                 InicializaServer();
-                object results = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object results = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return (results == null ? DBNull.Value : results);
             }
             catch (TimeoutException e)
@@ -91,7 +91,7 @@ namespace ComAppServerBridge
                 if (DateTime.UtcNow - sent >= ((IClientChannel)com).OperationTimeout)
                     throw new COMException(e.GetType().FullName + SessionExpiredMessage);
                 InicializaServer();
-                object results = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object results = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return (results == null ? DBNull.Value : results);
             }
             catch (Exception e)
@@ -107,13 +107,13 @@ namespace ComAppServerBridge
             if (CommandText == null)
                 CommandText = "";
 
-            if (Params is System.DBNull)
+            if (Params is DBNull)
                 Params = "";
 
             // A scalar is wrapped in a one-element array. For example, Params = 5 is sent as {5},
             // and DBNull is sent as {""}.
             object[] arrParams;
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 arrParams = (object[])Params;
             else
             {
@@ -123,7 +123,7 @@ namespace ComAppServerBridge
 
             try
             {
-                object results = (object)com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
+                object results = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
                 // Params is reset to "" after every successful call, so the caller never receives
                 // the array as changed by the server.
                 Params = "";
@@ -136,14 +136,14 @@ namespace ComAppServerBridge
             catch (CommunicationException)
             {
                 InicializaServer();
-                object results = (object)com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
+                object results = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
                 Params = "";
                 return results;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object results = (object)com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
+                object results = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
                 Params = "";
                 return results;
             }
