@@ -52,8 +52,7 @@ namespace ComAppServerBridge
             if (com != null)
                 ((IClientChannel)com).Abort();
 
-            KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF> factory = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF>(host, port);
-            com = factory.Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServiceWCF>(host, port).Channel;
 
         }
 
@@ -300,9 +299,8 @@ namespace ComAppServerBridge
                 // The input is recorded before the call, so the input of a login that failed is
                 // still what InicializaServer replays.
                 g_data_in = p_data_in;
-                object[] pParam = (object[])p_data_in;
                 object[] pDataOUT;
-                int pResult = com.ProgramLogin(pParam, out pDataOUT, out p_txtError);
+                int pResult = com.ProgramLogin((object[])p_data_in, out pDataOUT, out p_txtError);
                 p_data_out = pDataOUT;
                 return pResult;
             }
@@ -423,9 +421,8 @@ namespace ComAppServerBridge
         {
             try
             {
-                object[] pArrProgramaObj = (object[])pArrPrograma;
                 object[] pDataOut;
-                com.BuscarPathProgramaArreglo(pArrProgramaObj, pStParams, pStTipUsua, pStCodUsua, out pDataOut);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOut);
                 pDataOUT = pDataOut;
             }
             catch (FaultException e)
@@ -452,9 +449,7 @@ namespace ComAppServerBridge
             {
                 // The cast sits inside the try, so a non-array argument is reported as a
                 // COMException that includes the type name.
-                object[] pArrParam = (object[])pDataIN;
-                int pResult = com.GenerarRMT(pArrParam);
-                return pResult;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException e)
             {
@@ -478,8 +473,7 @@ namespace ComAppServerBridge
         {
             try
             {
-                object[] pArrParam = (object[])pDataIN;
-                com.AsignaEmpresa(pArrParam);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException e)
             {
@@ -505,10 +499,8 @@ namespace ComAppServerBridge
             DateTime sent = DateTime.UtcNow;
             try
             {
-                object[] pArrParams;
-                pArrParams = (object[])pDataIN;
                 object[] pDataOut;
-                int pResult = com.EjecutarSQL(pArrParams, out pDataOut, out pStError);
+                int pResult = com.EjecutarSQL((object[])pDataIN, out pDataOut, out pStError);
                 pDataOUT = pDataOut;
                 return pResult;
             }
@@ -518,15 +510,11 @@ namespace ComAppServerBridge
             }
             catch (CommunicationException)
             {
-                // The input is cast again after reconnecting because the variables from the try
-                // block are out of scope here. The second call is not guarded, so its failure
-                // reaches the caller unwrapped.
+                // The second call is not guarded, so its failure reaches the caller unwrapped.
                 InicializaServer();
 
-                object[] pArrParams;
-                pArrParams = (object[])pDataIN;
                 object[] pDataOut;
-                int pResult = com.EjecutarSQL(pArrParams, out pDataOut, out pStError);
+                int pResult = com.EjecutarSQL((object[])pDataIN, out pDataOut, out pStError);
                 pDataOUT = pDataOut;
                 return pResult;
             }
@@ -537,10 +525,8 @@ namespace ComAppServerBridge
                 if (DateTime.UtcNow - sent >= ((IClientChannel)com).OperationTimeout)
                     throw new COMException(e.GetType().FullName + "  " + SessionExpiredMessage);
                 InicializaServer();
-                object[] pArrParams;
-                pArrParams = (object[])pDataIN;
                 object[] pDataOut;
-                int pResult = com.EjecutarSQL(pArrParams, out pDataOut, out pStError);
+                int pResult = com.EjecutarSQL((object[])pDataIN, out pDataOut, out pStError);
                 pDataOUT = pDataOut;
                 return pResult;
             }
